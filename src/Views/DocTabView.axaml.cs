@@ -1,0 +1,16 @@
+#nullable disable
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace VelroRo.Markdone.App.Views;
+
+/// <summary>
+/// A tab: its title, token and kind icon, and a close button.
+/// </summary>
+public class DocTabView : UserControl
+{
+    /// <summary>
+    /// Loads the paired markup, whose bindings expect a MarkdownTabViewModel data context.
+    /// </summary>
+    public DocTabView() => AvaloniaXamlLoader.Load(this);
+}
