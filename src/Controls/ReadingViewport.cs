@@ -463,6 +463,6 @@ internal sealed class SafeNativeWebView : NativeWebView
     private readonly Func<bool> _canFocus;
     public SafeNativeWebView(Func<bool> canFocus) => _canFocus = canFocus;
 
-    protected override void OnGotFocus(Avalonia.Input.GotFocusEventArgs e) =>
+    protected override void OnGotFocus(Avalonia.Input.FocusChangedEventArgs e) =>
         WebViewErrors.MoveFocus(_canFocus(), () => base.OnGotFocus(e));
 }

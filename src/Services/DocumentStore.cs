@@ -216,8 +216,8 @@ public sealed partial class DocumentStore : IDisposable
 			else
 			{
 				// Source depends only on the folder, but the id also needs the a-xxxxxxxx.md name,
-				// so a differently named file in the inbox is Inbox-sourced yet keyed by path.
-				MarkdownDocument created = new(id, IsInInbox(full) ? DocumentSource.Inbox : DocumentSource.File, full, _clock);
+				// so a differently named file in the inbox is Agent-sourced yet keyed by path.
+				MarkdownDocument created = new(id, IsInInbox(full) ? DocumentSource.Agent : DocumentSource.File, full, _clock);
 				Entry entry = new(created);
 
 				// Kept on the entry so Release can unsubscribe it.

@@ -237,6 +237,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     public string? FileName => FilePath is null ? null : Path.GetFileName(FilePath);
 
+    /// <summary>The open document's folder, against which its relative links resolve.</summary>
+    public string? DocumentDirectory => FilePath is null ? null : Path.GetDirectoryName(FilePath);
+
     public string Theme => _settings.Theme;
 
     /// <summary>The system preference is not a stored value, so it follows the OS live.</summary>
@@ -491,12 +494,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 switch (_document.TrySetChecked(item.Item, value))
                 {
-                    case TickStatus.Applied:
+                    case TickStatus.Changed:
                         Status = $"Saved {FileName} at {DateTime.Now:HH:mm:ss}";
                         break;
                     // Rebuilding from the same document reverts the checkbox to what is stored.
                     // ShowDocument already updates progress, and returning also skips the sound.
-                    // Any status other than Applied or Refused leaves Status unchanged.
+                    // Any status other than Changed or Refused leaves Status unchanged.
                     case TickStatus.Refused:
                         ShowDocument(_document);
                         Status = FileName + " changed on disk, the tick was not saved - check the item again";
@@ -528,8 +531,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
                 ExternalDocumentReceived?.Invoke();
             }
         }
-        // Only added documents that name an agent change Status.
-        if (change is { Kind: DocumentChangeKind.Added, Document.Agent: { } source })
+        // Only arrived documents that name an agent change Status.
+        if (change is { Kind: DocumentChangeKind.Arrived, Document.Agent: { } source })
         {
             Status = "Received " + change.Document.Title + " from " + source;
         }
@@ -675,6 +678,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     partial void OnFilePathChanged(string? value)
     {
         OnPropertyChanged(nameof(FileName));
+        OnPropertyChanged(nameof(DocumentDirectory));
     }
 
     partial void OnFontSizeChanged(int value)

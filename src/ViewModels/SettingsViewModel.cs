@@ -21,7 +21,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     /// Range(10, 15) yields 10 through 24, the same bounds the FontSize setter accepts.
     /// </summary>
     public IReadOnlyList<int> FontSizes { get; } = Enumerable.Range(10, 15).ToList();
-    public IReadOnlyList<string> Channels { get; } = ["Stable", "Nightly"];
+    public IReadOnlyList<string> Channels { get; } = ["Stable", "Testing"];
     public IReadOnlyList<string> LogLevels { get; } = ["Verbose", "Debug", "Information", "Warning", "Error", "Fatal"];
     /// <summary>
     /// The current zoom is added so a non-preset value still appears in the list. Distinct drops it
@@ -98,8 +98,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public string UpdateChannel
     {
         // Order: live updater channel, then the saved value, then a guess from the version string
-        // ("1.2-nightly" gives Nightly).
-        get => Updater.Current?.Channel.ToString() ?? _settings.UpdateChannel ?? (AppInfo.Version.Contains("nightly", StringComparison.OrdinalIgnoreCase) ? "Nightly" : "Stable");
+        // ("1.2-nightly" gives Testing).
+        get => Updater.Current?.Channel.ToString() ?? _settings.UpdateChannel ?? (AppInfo.Version.Contains("nightly", StringComparison.OrdinalIgnoreCase) ? "Testing" : "Stable");
         set
         {
             // Names that are not UpdateChannel members are rejected before anything is saved.

@@ -7,10 +7,10 @@ namespace VelroRo.Markdone.App.Views;
 /// <summary>
 /// A tab: its title, token and kind icon, and a close button.
 /// </summary>
-public class DocTabView : UserControl
+public partial class DocTabView : UserControl
 {
     /// <summary>
-    /// Loads the paired markup, whose bindings expect a MarkdownTabViewModel data context.
+    /// Loads the paired markup, whose bindings expect a DocumentTabViewModel data context.
     /// </summary>
     public DocTabView() => AvaloniaXamlLoader.Load(this);
 }

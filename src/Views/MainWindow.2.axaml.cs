@@ -25,7 +25,7 @@ public partial class MainWindow : Window
             button.HorizontalAlignment = HorizontalAlignment.Center;
             // The item's own context has no command, so the binding climbs to the nearest Window
             // and uses the window's DataContext.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenRecentFileCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenRecentCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -73,19 +73,19 @@ public partial class MainWindow : Window
             time.Classes.Add("muted");
             time.FontSize = 11d;
             time.VerticalAlignment = VerticalAlignment.Center;
-            time.Bind(TextBlock.TextProperty, new Binding("Time"));
+            time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
 
             var level = new TextBlock();
             grid.Children.Add(level);
             Grid.SetColumn(level, 1);
             level.FontSize = 10d;
             level.VerticalAlignment = VerticalAlignment.Center;
-            level.Bind(TextBlock.TextProperty, new Binding("Level"));
+            level.Bind(TextBlock.TextProperty, new Binding("LevelText"));
             level.Classes.Add("mono");
             // Each class follows its own flag, so a row can carry both "error" and "accent" at
             // once.
             level.BindClass("error", new Binding("IsError"), null);
-            level.BindClass("accent", new Binding("IsHighlighted"), null);
+            level.BindClass("accent", new Binding("IsWarning"), null);
 
             var source = new TextBlock();
             grid.Children.Add(source);

@@ -2,6 +2,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
+using VelroRo.Markdone.App.Services;
 using VelroRo.Markdone.App.ViewModels;
 
 namespace VelroRo.Markdone.App.Views;
@@ -18,5 +19,17 @@ public partial class MainWindow : Window
     /// Each open document is shown in the strip as a <see cref="DocTabView"/>.
     /// </summary>
     public static IDataTemplate TabTemplate { get; } =
-        new FuncDataTemplate<MarkdownTabViewModel>((_, _) => new DocTabView());
+        new FuncDataTemplate<DocumentTabViewModel>((_, _) => new DocTabView());
+
+    /// <summary>A row of the command palette.</summary>
+    public static IDataTemplate PaletteTemplate { get; } =
+        new FuncDataTemplate<PaletteItem>((_, _) => PaletteItemTemplate.Build());
+
+    /// <summary>A recent document on the empty page.</summary>
+    public static IDataTemplate RecentTemplate { get; } =
+        new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_4.Build_3(null));
+
+    /// <summary>A line of the log page.</summary>
+    public static IDataTemplate LogTemplate { get; } =
+        new FuncDataTemplate<LogLine>((_, _) => (Control)XamlClosure_4.Build_4(null));
 }

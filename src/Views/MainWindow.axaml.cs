@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         get => new
         {
             IsOpen = PalettePopup.IsOpen,
-            Root = PalettePopup.Child?.GetVisualRoot()?.GetType().Name,
+            Root = TopLevel.GetTopLevel(PalettePopup.Child)?.GetType().Name,
             Width = PalettePopup.Child?.Bounds.Width,
             Height = PalettePopup.Child?.Bounds.Height,
             InputFocused = PaletteBox.IsFocused
@@ -193,6 +193,13 @@ public partial class MainWindow : Window
     }
 
     private void OpenPalette() => Vm?.Palette.Open();
+
+    private void OnPaletteListTapped(object? sender, TappedEventArgs e)
+    {
+        // The tap has already selected its row; a tap beside the rows runs nothing.
+        if (e.Source is Control control && control.GetSelfAndVisualAncestors().OfType<ListBoxItem>().Any())
+            Vm?.Palette.RunSelected();
+    }
 
     protected override void OnKeyDown(KeyEventArgs e)
     {

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
@@ -22,13 +23,13 @@ namespace VelroRo.Markdone.App.Views
                     ColumnDefinitions = new ColumnDefinitions("18,10,*,10,Auto,10,Auto")
                 };
 
-                var icon = new Icon
+                var icon = new Projektanker.Icons.Avalonia.Icon
                 {
                     FontSize = 12.0,
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
                 Grid.SetColumn(icon, 0);
-                icon.Bind(Icon.ValueProperty, new Binding("Icon"));
+                icon.Bind(Projektanker.Icons.Avalonia.Icon.ValueProperty, new Binding("Icon"));
                 // A dynamic resource reference, so the icon follows brush changes at runtime.
                 icon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextMutedBrush"));
                 grid.Children.Add(icon);
@@ -52,7 +53,7 @@ namespace VelroRo.Markdone.App.Views
                 };
                 Grid.SetColumn(category, 4);
                 category.Classes.Add("faint");
-                category.Bind(TextBlock.TextProperty, new Binding("Category"));
+                category.Bind(TextBlock.TextProperty, new Binding("Group"));
                 grid.Children.Add(category);
 
                 var shortcutBorder = new Border();
