@@ -1,9 +1,0 @@
-using Avalonia.Headless.XUnit;
-
-namespace VelroRo.Markdone.Tests;
-
-public class SmokeTests
-{
-    [AvaloniaFact]
-    public void Runs() => Assert.True(true);
-}
