@@ -45,7 +45,7 @@ public class DocumentTests
         Assert.Equal((2, 2), (vm.DoneCount, vm.TotalCount));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void UntickingAPlainBulletWritesNothing()
     {
         var document = ChecklistDocument.FromText("- Plain\n");
@@ -54,7 +54,7 @@ public class DocumentTests
         Assert.Equal("- Plain\n", document.Markdown);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void AStaleTickLandsWhereItsLineNowStandsOrNowhere()
     {
         var folder = TestFiles.Folder();
@@ -83,7 +83,7 @@ public class DocumentTests
         Assert.Equal(3, document.Checklist.Items.Count);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void FileEventsSettleIntoOneReload()
     {
         var folder = TestFiles.Folder();
@@ -107,7 +107,7 @@ public class DocumentTests
         Assert.Equal((1, 1), document.Progress);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void AReloadThatCannotReadTriesAgainThenGivesUp()
     {
         var folder = TestFiles.Folder();
@@ -180,7 +180,7 @@ public class DocumentTests
         restarted.Dispose();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ThemesCycleSystemLightDark()
     {
         Assert.Equal("Light", ThemeModes.Next(null));
@@ -189,7 +189,7 @@ public class DocumentTests
         Assert.Equal("System", ThemeModes.Normalize("Sepia"));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void FileArgumentsKeepExistingFilesAndReportMissingOnes()
     {
         var folder = TestFiles.Folder();
@@ -203,7 +203,7 @@ public class DocumentTests
         Assert.Contains(missing, errors.ToString());
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ASecondLaunchHandsItsFilesToTheFirst()
     {
         var key = SingleInstance.KeyFor(TestFiles.Folder());
@@ -216,7 +216,7 @@ public class DocumentTests
         Assert.Equal(["/tmp/a.md"], await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ALaunchAfterAnUpdateWaitsForTheOldProcessAndTimesOut()
     {
         var key = SingleInstance.KeyFor(TestFiles.Folder());

@@ -73,7 +73,7 @@ public class McpTests
         vm.Dispose();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ShowDocumentWithAPathOpensTheFileOrFocusesItsTab()
     {
         var folder = TestFiles.Folder();
@@ -91,7 +91,7 @@ public class McpTests
         Assert.Equal(first, store.Active?.FilePath);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task AWrongCallAnswersTheToolsOwnError()
     {
         var folder = TestFiles.Folder();
@@ -121,7 +121,7 @@ public class McpTests
         Assert.False(Directory.Exists(store.InboxDirectory));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ListAndGetDocumentsCoverOpenTabsAndTheInbox()
     {
         var folder = TestFiles.Folder();
@@ -152,7 +152,7 @@ public class McpTests
         Assert.Contains("No open or inbox document matches 'a-00000000'", message);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ARestartMovesTheServerToTheNewPortAndATakenPortIsReported()
     {
         using var store = new DocumentStore(Path.Combine(TestFiles.Folder(), "inbox"));
@@ -180,7 +180,7 @@ public class McpTests
         Assert.True(CanListen(second));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ThePortVariableOverridesTheSavedPort()
     {
         var settings = new AppSettings { McpPort = 6001 };
@@ -189,7 +189,7 @@ public class McpTests
         Assert.Equal(McpOptions.DefaultPort, McpOptions.Resolve(new AppSettings { McpPort = 0 }, "").Port);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void RetentionRemovesOldInboxDocumentsButKeepsPinnedAndOpenOnes()
     {
         var clock = new ManualClock();
