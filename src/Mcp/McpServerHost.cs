@@ -34,6 +34,7 @@ public sealed class McpServerHost : IAsyncDisposable
 		builder.Logging.ClearProviders().AddSerilog();
 		builder.WebHost.UseKestrel(options => options.Listen(IPAddress.Loopback, port));
 		builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(2));
+		builder.Services.AddSingleton<IHostLifetime, EmbeddedLifetime>();
 		builder.Services.AddSingleton(context);
 		builder.Services.AddMcpServer(options => options.ServerInfo = new Implementation { Name = AppInfo.Name, Version = version })
 			.WithHttpTransport()
@@ -59,10 +60,24 @@ public sealed class McpServerHost : IAsyncDisposable
 
 	public async ValueTask DisposeAsync()
 	{
-		await _app.StopAsync().ConfigureAwait(false);
-		await _app.DisposeAsync().ConfigureAwait(false);
+		// On the thread pool: the program's exit waits for this on the UI thread, and the host's
+		// stop would otherwise resume there.
+		await Task.Run(async () =>
+		{
+			await _app.StopAsync();
+			await _app.DisposeAsync();
+		}).ConfigureAwait(false);
 		AppLog.For("mcp").Information("MCP server on port {Port} stopped", Port);
 	}
+}
+
+/// <summary>The server lives inside the program: unlike the console lifetime, it leaves Ctrl+C and
+/// SIGTERM to the program.</summary>
+internal sealed class EmbeddedLifetime : IHostLifetime
+{
+	public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+	public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
 
 /// <summary>The server could not start; the message is for the user (e.g. a port in use).</summary>
