@@ -176,7 +176,8 @@ public class McpTests
         var taken = await Assert.ThrowsAsync<McpStartException>(() => McpServerHost.StartAsync(context, second, "test", CancellationToken.None));
         Assert.Equal($"Port {second} is in use", taken.Message);
 
-        await controller.DisposeAsync();
+        // The program's exit waits for the server on the UI thread.
+        Assert.True(controller.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(10)));
         Assert.True(CanListen(second));
     }
 

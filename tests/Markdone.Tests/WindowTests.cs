@@ -1,6 +1,9 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using VelroRo.AutoUpdate.Avalonia;
 using VelroRo.Markdone.App.Services;
 using VelroRo.Markdone.App.ViewModels;
+using VelroRo.Markdone.App.Views;
 
 namespace VelroRo.Markdone.Tests;
 
@@ -141,6 +144,20 @@ public class WindowTests
         await vm.Preferences.CheckUpdatesCommand.ExecuteAsync(null);
         Assert.Equal("Updater is unavailable.", vm.Preferences.UpdateStatus);
         Assert.Null(UpdateService.UrlOf(typeof(UpdateService).Assembly));
+    }
+
+    [AvaloniaFact]
+    public void WithoutAnUpdaterTheBannerStaysHiddenAndTheWindowGoesOn()
+    {
+        var vm = Open(out var folder);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        window.AttachUpdater();
+
+        Assert.False(window.GetVisualDescendants().OfType<UpdateBanner>().Single().IsVisible);
+        vm.Open(TestFiles.Write(folder, "later.md", "- [ ] a\n"));
+        Assert.True(vm.ShowChecklist);
+        window.Close();
     }
 
     [AvaloniaFact]
