@@ -21,6 +21,8 @@ public static class UpdateService
             return;
         }
         var updater = Updater.Current = new Updater(url, AppInfo.Version, ChannelFor(settings.UpdateChannel, AppInfo.Version));
+        // A switch from the palette is kept for the next start, as one from Settings is.
+        updater.ChannelChanged += (_, _) => store.Update(settings, s => s.UpdateChannel = updater.Channel.ToString());
         AppLog.For("updates").Information("Checking {Url} for {Channel} updates", url, updater.Channel);
         _ = updater.CheckAsync();
     }

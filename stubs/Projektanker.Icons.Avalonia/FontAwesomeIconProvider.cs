@@ -12,7 +12,7 @@ public sealed class FontAwesomeIconProvider : IIconProvider
         ["fa-circle-half-stroke"] = "◐",
         ["fa-cloud-arrow-down"] = "⇩",
         ["fa-code-branch"] = "⎇",
-        ["fa-copy"] = "⧉",
+        ["fa-copy"] = "❐",
         ["fa-file-lines"] = "☰",
         ["fa-folder"] = "▭",
         ["fa-folder-open"] = "▱",

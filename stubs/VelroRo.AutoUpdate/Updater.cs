@@ -17,12 +17,13 @@ public sealed class Updater
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private readonly string _url;
+    private UpdateChannel _channel;
 
     public Updater(string url, string version, UpdateChannel channel)
     {
         _url = url;
         Build = new BuildInfo(version);
-        Channel = channel;
+        _channel = channel;
     }
 
     /// <summary>The updater of this process; null when the build carries no update URL.</summary>
@@ -30,7 +31,16 @@ public sealed class Updater
 
     public BuildInfo Build { get; }
 
-    public UpdateChannel Channel { get; set; }
+    public UpdateChannel Channel
+    {
+        get => _channel;
+        set
+        {
+            if (_channel == value) return;
+            _channel = value;
+            ChannelChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
 
     public UpdateState State { get; private set; }
 
@@ -40,6 +50,9 @@ public sealed class Updater
     public string? AvailableVersion { get; private set; }
 
     public bool IsHealthy { get; private set; }
+
+    /// <summary>Raised when Channel changes.</summary>
+    public event EventHandler? ChannelChanged;
 
     /// <summary>Raised when State changes.</summary>
     public event EventHandler? StateChanged;
