@@ -86,11 +86,8 @@ public class DocumentTests
     [AvaloniaFact]
     public void FileEventsSettleIntoOneReload()
     {
-        var folder = TestFiles.Folder();
-        var path = TestFiles.Write(folder, "plan.md", Plan);
-        var clock = new ManualClock();
-        var watchers = new FakeWatchers();
-        using var store = new DocumentStore(Path.Combine(folder, "inbox"), clock, watchers);
+        var (path, clock, watchers) = (TestFiles.Write(TestFiles.Folder(), "plan.md", Plan), new ManualClock(), new FakeWatchers());
+        using var store = new DocumentStore(Path.Combine(Path.GetDirectoryName(path)!, "inbox"), clock, watchers);
         var document = store.Open(path);
         var changes = new List<DocumentChangeKind>();
         store.Changed += (_, change) => changes.Add(change.Kind);
@@ -110,11 +107,8 @@ public class DocumentTests
     [AvaloniaFact]
     public void AReloadThatCannotReadTriesAgainThenGivesUp()
     {
-        var folder = TestFiles.Folder();
-        var path = TestFiles.Write(folder, "plan.md", Plan);
-        var clock = new ManualClock();
-        var watchers = new FakeWatchers();
-        using var store = new DocumentStore(Path.Combine(folder, "inbox"), clock, watchers);
+        var (path, clock, watchers) = (TestFiles.Write(TestFiles.Folder(), "plan.md", Plan), new ManualClock(), new FakeWatchers());
+        using var store = new DocumentStore(Path.Combine(Path.GetDirectoryName(path)!, "inbox"), clock, watchers);
         var document = store.Open(path);
 
         // Gone for one attempt, back for the next.
