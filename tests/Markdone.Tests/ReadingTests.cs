@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
 using VelroRo.AutoUpdate;
@@ -101,5 +103,21 @@ public class ReadingTests
         Assert.Equal(UpdateChannel.Testing, UpdateService.ChannelFor("Testing", "1.0.0"));
         Assert.Equal(UpdateChannel.Stable, UpdateService.ChannelFor(null, "1.0.0"));
         Assert.Equal(UpdateChannel.Testing, UpdateService.ChannelFor("Nonsense", "1.1.0-nightly.4"));
+    }
+
+    [AvaloniaFact]
+    public void TheUpdateUrlComesFromTheBuildsMetadataAndABlankOneIsNone()
+    {
+        static Assembly Built(string url)
+        {
+            var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("build" + Guid.NewGuid().ToString("N")), AssemblyBuilderAccess.Run);
+            assembly.SetCustomAttribute(new CustomAttributeBuilder(
+                typeof(AssemblyMetadataAttribute).GetConstructor([typeof(string), typeof(string)])!, [UpdateService.UrlKey, url]));
+            return assembly;
+        }
+
+        Assert.Equal("https://example.com/feed.json", UpdateService.UrlOf(Built("https://example.com/feed.json")));
+        Assert.Null(UpdateService.UrlOf(Built(" ")));
+        Assert.Null(UpdateService.UrlOf(typeof(UpdateService).Assembly));
     }
 }

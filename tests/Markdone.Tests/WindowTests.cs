@@ -143,7 +143,6 @@ public class WindowTests
         var vm = Open(out _);
         await vm.Preferences.CheckUpdatesCommand.ExecuteAsync(null);
         Assert.Equal("Updater is unavailable.", vm.Preferences.UpdateStatus);
-        Assert.Null(UpdateService.UrlOf(typeof(UpdateService).Assembly));
     }
 
     [AvaloniaFact]
