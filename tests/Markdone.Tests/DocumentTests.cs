@@ -1,4 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using VelroRo.Markdone.App.Services;
 using VelroRo.Markdone.App.ViewModels;
 
@@ -37,8 +42,19 @@ public class DocumentTests
     public void TickingAPlainBulletInsertsABoxAndLaterOffsetsFollow()
     {
         var (vm, _, path) = OpenPlan("- Plain\n- [ ] Task\n");
+        var window = new Window { Content = vm.Checklist };
+        window.Show();
 
-        vm.Checklist!.Items[0].IsChecked = true;
+        // The checklist page draws a box for the plain bullet too, and a click on it ticks it.
+        var boxes = window.GetVisualDescendants().OfType<CheckBox>().ToList();
+        Assert.Equal([true, true], boxes.Select(b => b.IsVisible));
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "•" && t.IsVisible);
+        var centre = boxes[0].TranslatePoint(new Point(boxes[0].Bounds.Width / 2, boxes[0].Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Assert.Equal("- [x] Plain\n- [ ] Task\n", File.ReadAllText(path));
+        window.Close();
+
         vm.Checklist!.Items[1].IsChecked = true;
 
         Assert.Equal("- [x] Plain\n- [x] Task\n", File.ReadAllText(path));
