@@ -143,7 +143,7 @@ public sealed class DocumentTools(McpContext context)
 
 		// A closed inbox entry is read from disk on every call, so the text and checked states are
 		// what the file holds now.
-		var checklist = ChecklistDocument.FromText(File.ReadAllText(entry.Path), entry.Path);
+		var checklist = ChecklistDocument.FromText(Guarded(() => File.ReadAllText(entry.Path)), entry.Path);
 		return Serialize(Describe(entry.Title, entry.Path, false, DocumentSource.Agent, entry.Agent,
 			checklist.Markdown, checklist.Checklist, checklist.IsChecked));
 	}
